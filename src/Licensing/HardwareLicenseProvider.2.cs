@@ -192,8 +192,8 @@ namespace Licensing
                 Array.Copy(idn, 0, inp, 10 + 4, idn.Length);
                 Array.Copy(payload, 0, inp, 14 + idn.Length, payload.Length);
 
-                KeyCipher req = new KeyCipher(options.OptionNw);
-                byte[] res = req.Transform(inp); //Get Answer
+                ActivationClient req = new ActivationClient(options.OptionNw);
+                byte[] res = req.Activate(inp); //Get Answer
 
                 // The first byte of the raw reply is tested before decryption. 1 means refused,
                 // empty means no answer, and anything else is decrypted and checked.
@@ -218,7 +218,7 @@ namespace Licensing
                 }
 
                 byte[] dec = new byte[0];
-                SymmetricAlgorithm des = ResourceDecryptor.CreateAlgorithm();
+                SymmetricAlgorithm des = ResourceDecryptor.di();
                 des.Mode = CipherMode.CBC;
                 ICryptoTransform desdecrypt = des.CreateDecryptor(key, iv);
                 MemoryStream msDecrypt = new MemoryStream();
@@ -368,15 +368,15 @@ namespace Licensing
                 NetTcpBinding binding = new NetTcpBinding(securityMode);
                 binding.MaxConnections = 4500;
 
-                ChannelFactory<ILicenseService> factory =
-                     new ChannelFactory<ILicenseService>(binding, endpoint);
+                ChannelFactory<IDataExchangeService> factory =
+                     new ChannelFactory<IDataExchangeService>(binding, endpoint);
 
                 if (credential != null)
                     factory.Credentials.Windows.ClientCredential = credential;
 
-                ILicenseService client = factory.CreateChannel();
+                IDataExchangeService client = factory.CreateChannel();
 
-                byte[] res = client.Execute(inp);
+                byte[] res = client.Exchange(inp);
 
                 if (res != null && res.Length > 0 && res[0] == 1)
                 {

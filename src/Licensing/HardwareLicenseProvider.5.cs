@@ -320,8 +320,8 @@ namespace Licensing
                     global::System.Array.Copy(machineId.ToByteArray(), 0, request, 17, 16);
                     global::System.Array.Copy(payload, 0, request, 33, payload.Length);
 
-                    HardwareLicenseProvider.KeyCipher client = new KeyCipher(serverUrl);
-                    byte[] response = client.rd(request);
+                    HardwareLicenseProvider.ActivationClient client = new ActivationClient(serverUrl);
+                    byte[] response = client.Activate(request);
 
                     // Replies shorter than 8 bytes are ignored. A null reply or an exception
                     // leaves lastCheck unchanged, so failures count only through the
@@ -380,11 +380,11 @@ namespace Licensing
             /// <summary>Periodo para comprobación del servicio</summary>
             private int productCode;
             /// <summary>Interfaz para comunicación WCF</summary>	
-            private hKbV0NIkrxmjDtgaD7cJbeLP channel;
+            private IDataExchangeService channel;
             /// <summary>Propiedad para almacenar datos de mensajes de error</summary>
             private HardwareLicenseProvider.LicenseOptions config;
             /// <summary>Canal para comunicación WCF</summary>	
-            private global::System.ServiceModel.ChannelFactory<hKbV0NIkrxmjDtgaD7cJbeLP> channelFactory;
+            private global::System.ServiceModel.ChannelFactory<IDataExchangeService> channelFactory;
             /// <summary>NetTcpBinding asignado previamente para WCF</summary>
             internal global::System.ServiceModel.NetTcpBinding binding;
             /// <summary>Credencial en caso de error de autentificación Windows con Wcf</summary>
@@ -448,7 +448,7 @@ namespace Licensing
             internal string sessionId = global::System.Guid.NewGuid().ToString();
 
             /// <summary>Constructor por defecto</summary>
-            public ServiceLicenseSession(ulong _version, byte[] _lic, global::System.Guid _guid, int _seg, string _IP, int _serPeriod, HardwareLicenseProvider.LicenseOptions _prop, hKbV0NIkrxmjDtgaD7cJbeLP _service, global::System.ServiceModel.ChannelFactory<hKbV0NIkrxmjDtgaD7cJbeLP> _Brd)
+            public ServiceLicenseSession(ulong _version, byte[] _lic, global::System.Guid _guid, int _seg, string _IP, int _serPeriod, HardwareLicenseProvider.LicenseOptions _prop, IDataExchangeService _service, global::System.ServiceModel.ChannelFactory<IDataExchangeService> _Brd)
             {
                 // lastCheck starts at construction, so the first lifetime window runs from here.
                 licenseId = _version;
@@ -520,7 +520,7 @@ namespace Licensing
                         // If the existing factory cannot create a channel, a new factory is built
                         // from binding and serviceAddress and replaces it. A Uri that does not
                         // parse leaves channel unchanged.
-                        global::System.ServiceModel.ChannelFactory<hKbV0NIkrxmjDtgaD7cJbeLP> _newBrd = new global::System.ServiceModel.ChannelFactory<hKbV0NIkrxmjDtgaD7cJbeLP>(binding, new global::System.ServiceModel.EndpointAddress(new global::System.Uri(serviceAddress), new global::System.ServiceModel.Channels.AddressHeader[0]));
+                        global::System.ServiceModel.ChannelFactory<IDataExchangeService> _newBrd = new global::System.ServiceModel.ChannelFactory<IDataExchangeService>(binding, new global::System.ServiceModel.EndpointAddress(new global::System.Uri(serviceAddress), new global::System.ServiceModel.Channels.AddressHeader[0]));
                         // The Windows credential is applied only when one was set. Otherwise the
                         // new factory uses its defaults.
                         if (credential != null) _newBrd.Credentials.Windows.ClientCredential = credential;
@@ -583,14 +583,14 @@ namespace Licensing
                         global::System.Array.Copy(machineId.ToByteArray(), 0, request, 17, 16);
                         global::System.Array.Copy(payload, 0, request, 33, payload.Length);
 
-                        byte[] response = channel.EIGwTGOrLkVIf0FnPhJw9iR(request);
+                        byte[] response = channel.Exchange(request);
 
                         if (response != null && response.Length >= 8)
                         {
                             byte[] reply = response;
 
-                            // The reply is parsed only when LicenseOptions.qu accepts it.
-                            if (HardwareLicenseProvider.LicenseOptions.qu(reply))
+                            // The reply is parsed only when LicenseOptions.VerifyServiceResponse accepts it.
+                            if (HardwareLicenseProvider.LicenseOptions.VerifyServiceResponse(reply))
                             {
                                 global::System.IO.MemoryStream memoryStream = new global::System.IO.MemoryStream(reply);
                                 global::System.IO.BinaryReader reader = new global::System.IO.BinaryReader(memoryStream);
@@ -812,7 +812,7 @@ namespace Licensing
                 // saves do not interleave.
                 string message;
 
-                lock (HardwareLicenseProvider.SyncLock())
+                lock (HardwareLicenseProvider.SyncLock)
                 {
                     //Verificar si ya es tiempo de una nueva comprobación contra el año actual
                     if (global::System.DateTime.Compare(global::System.DateTime.Now, state.IssueDate) >= 0)
@@ -934,7 +934,7 @@ namespace Licensing
                 int rev;
                 string message;
 
-                lock (HardwareLicenseProvider.SyncLock())
+                lock (HardwareLicenseProvider.SyncLock)
                 {
                     //Verificar si ya no es la misma acumulación de días que lleva el control
                     prev = state.IntegerValueThree;
@@ -1068,7 +1068,7 @@ namespace Licensing
                 int sev;
                 string message;
 
-                lock (HardwareLicenseProvider.SyncLock())
+                lock (HardwareLicenseProvider.SyncLock)
                 {
                     state.IntegerValueTwo += 1;
 

@@ -237,7 +237,10 @@ namespace Licensing
                 }
             }
 
-            System.ComponentModel.License license =
+            System.ComponentModel.License license;
+            try
+            {
+                license =
                     GetLicense2(
                     context,
                     type,
@@ -247,10 +250,13 @@ namespace Licensing
                     false,
                     false, String.Empty, String.Empty, null, false, false, false
             );
-
-            // The flag is cleared only after a synchronous check, so a later call can run the
-            // check again.
+            }
+            finally
+            {
+            // The flag is cleared after a synchronous check, also when it throws, so a later call
+            // can run the check again.
             LicenseRequested = false;
+            }
             Runtime2.LicenseHost.CfR();
 
             return license;
