@@ -201,7 +201,8 @@ namespace Licensing
                 return new LicenseInstance(this, LicenseName);
             }
 
-            // Validate(type) hands in no instance, and LicenseException(type, instance) reads its type.
+            // Validate(type) hands in no instance, and LicenseException(type, instance) reads the
+            // instance's type.
             if (allowExceptions)
                 throw instance == null ? new LicenseException(type) : new LicenseException(type, instance);
             return null;
@@ -273,6 +274,8 @@ namespace Licensing
                     RefreshTimer = new System.Timers.Timer(60000);
                     RefreshTimer.Elapsed += new System.Timers.ElapsedEventHandler(CheckClockRollback);
                 }
+                // Restarted, so its next tick comes a whole minute after LastRefreshTime.
+                RefreshTimer.Stop();
                 RefreshTimer.Start();
             }
         }

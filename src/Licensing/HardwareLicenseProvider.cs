@@ -253,9 +253,9 @@ namespace Licensing
             }
             finally
             {
-            // The flag is cleared after a synchronous check, also when it throws, so a later call
-            // can run the check again.
-            LicenseRequested = false;
+                // The flag is cleared after a synchronous check, also when it throws, so a later
+                // call can run the check again.
+                LicenseRequested = false;
             }
             Runtime2.LicenseHost.CfR();
 
