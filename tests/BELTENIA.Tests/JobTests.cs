@@ -1,9 +1,7 @@
-using System;
 using System.ComponentModel;
 using System.Security.Cryptography;
 using System.ServiceModel;
 using System.Text;
-using System.Threading;
 using Licensing;
 using Status;
 using Xunit;
