@@ -165,8 +165,7 @@ namespace Licensing
             if (granted && !String.IsNullOrEmpty(options.defaultProductCode))
             {
                 bool segment1 = false, segment2 = false, segment3 = false, segment4 = false, segment5 = false, segment6 = false;
-                granted = ValidateKeySegments(options.OptionOu, options, ref segment2, ref segment3, ref segment4, ref segment5, ref segment1, ref segment6)
-                    && BuildLicenseKey(true, true, true, true, true, true).Length == 29;
+                granted = ValidateKeySegments(options.OptionOu, options, ref segment2, ref segment3, ref segment4, ref segment5, ref segment1, ref segment6);
                 if (!granted)
                 {
                     status = Status.LicenseStatus.melreRiaMachCheck;

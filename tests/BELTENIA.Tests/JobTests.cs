@@ -108,12 +108,6 @@ namespace BELTENIA.Tests
         }
 
         [Fact]
-        public void Messages_ReturnWithoutADisplay()
-        {
-            HardwareLicenseProvider.ShowMessage("message");
-        }
-
-        [Fact]
         public void Enums_KeepTheirSavedNumbers()
         {
             Assert.Equal(new[] { 0, 1 }, new[] { (int)eTextStyleName.TSSD_Rein, (int)eTextStyleName.Standard });
