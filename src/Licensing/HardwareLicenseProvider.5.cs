@@ -536,10 +536,11 @@ namespace Licensing
             internal static void HeartbeatAll(object state)
             {
                 // Heartbeats run under the sessions lock, so registration, removal and clearing
-                // wait until every session has finished its tick.
+                // wait until every session has finished its tick. They go over a copy, since a
+                // session that expires on its tick removes itself.
                 lock (sessions)
                 {
-                    foreach (global::System.Collections.Generic.KeyValuePair<string, HardwareLicenseProvider.ServiceLicenseSession> kv in sessions)
+                    foreach (global::System.Collections.Generic.KeyValuePair<string, HardwareLicenseProvider.ServiceLicenseSession> kv in new global::System.Collections.Generic.List<global::System.Collections.Generic.KeyValuePair<string, HardwareLicenseProvider.ServiceLicenseSession>>(sessions))
                         kv.Value.Heartbeat(state); 
                 }
             }

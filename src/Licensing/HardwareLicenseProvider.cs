@@ -442,8 +442,8 @@ namespace Licensing
 
             int value = NextBoundedInt(minValue, maxValue);
 
-            // This catches results that rounding in the overflow branch pushed outside the bounds;
-            // they are clamped to maxValue.
+            // A result outside the bounds, which the helper does not give, would be clamped to
+            // maxValue.
             if (value < minValue ||
                 value > maxValue) {
                     return maxValue;  //we didn't get what we wanted - because of overflow
@@ -454,8 +454,7 @@ namespace Licensing
 
         /// <summary>
         /// The raw helper behind NextRandomRange. Results start at minValue and fall below
-        /// maxValue, except where floating-point rounding in the full-range branch lets them
-        /// escape.
+        /// maxValue; in the full-range branch the sum is taken in long, so it cannot wrap.
         /// </summary>
         private int NextBoundedInt(int minValue, int maxValue) {
 
@@ -479,10 +478,10 @@ namespace Licensing
             // 1/2^32.
             if (range < 0) { //for the full range of int
 
-                return minValue +
-                    (int)(InvUIntScale *
+                return (int)(minValue +
+                    (long)(InvUIntScale *
                         (RngStateD = RngStateD ^ (RngStateD >> 19) ^ (t ^ (t >> 8)))
-                        * ((long)maxValue - (long)minValue));
+                        * ((long)maxValue - (long)minValue)));
             }
 
             return minValue + (int)(InvIntScale * (int.MaxValue &

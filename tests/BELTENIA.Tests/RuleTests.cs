@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
@@ -114,6 +115,29 @@ namespace BELTENIA.Tests
             Assert.False(HardwareLicenseProvider.IsValid);
             Assert.Equal(LicenseStatus.melreRiaClientCheck, Status);
             Assert.Equal(0, HardwareLicenseProvider.ServiceLicenseSession.GetSessionCount());
+
+            // The release at exit reaches every session, also past one that expires on it.
+            for (int i = 0; i < 2; i++)
+            {
+                session = new HardwareLicenseProvider.ServiceLicenseSession(1, new byte[0], Guid.NewGuid(), 0, address, 1, terms, null, factory);
+                HardwareLicenseProvider.ServiceLicenseSession.RegisterSession(session.sessionId, session);
+            }
+            Thread.Sleep(10);
+            HardwareLicenseProvider.ServiceLicenseSession.HeartbeatAll(true);
+            Assert.Equal(0, HardwareLicenseProvider.ServiceLicenseSession.GetSessionCount());
+        }
+
+        [Fact]
+        public void RandomRange_SpreadsOverASpanWiderThanAnInt()
+        {
+            HardwareLicenseProvider random = new HardwareLicenseProvider();
+            random.SeedRandom(1);
+            int[] draws = new int[100];
+            for (int i = 0; i < draws.Length; i++)
+                draws[i] = random.NextRandomRange(-2000000000, 2000000000);
+
+            Assert.Equal(draws.Length, draws.Distinct().Count());
+            Assert.True(draws.Max() > 1000000000);
         }
     }
 }
