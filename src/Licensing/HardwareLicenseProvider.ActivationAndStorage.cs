@@ -581,7 +581,7 @@ namespace Licensing
                                 //start token checking
                                 ExpiryChecker.checkTimer = new Timer(ExpiryChecker.OnTimerTick, null, 500, 500);
 
-                                Runtime2.LicenseHost.ClockTick += UnsubscribeRefreshEvent;
+                                Runtime2.LicenseHost.CheckCompleted += UnsubscribeRefreshEvent;
                             }
                         }
                     }
@@ -595,7 +595,7 @@ namespace Licensing
         }
 
         /// <summary>
-        /// Removes itself from ClockTick on the first tick. IsLocked keeps this to a single
+        /// Removes itself from CheckCompleted on the first tick. IsLocked keeps this to a single
         /// attempt.
         /// </summary>
         static void UnsubscribeRefreshEvent()
@@ -606,7 +606,7 @@ namespace Licensing
                 
                 try
                 {
-                    Runtime2.LicenseHost.ClockTick -= UnsubscribeRefreshEvent;
+                    Runtime2.LicenseHost.CheckCompleted -= UnsubscribeRefreshEvent;
                 }
                 catch
                 {

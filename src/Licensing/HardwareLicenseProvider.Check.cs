@@ -183,20 +183,20 @@ namespace Licensing
                 granted = TryActivateOverService(LicenseKey, SecondaryKeyBytes, options, options, ref status, silent, closeExisting, out sessionId, SecurityMode.None, credential);
             }
 
-            Runtime2.LicenseHost host = Runtime2.LicenseHost.rfc();
+            Runtime2.LicenseHost host = Runtime2.LicenseHost.Current();
             if (granted)
             {
-                host.VoP(Status.LicenseStatus.Valid);
+                host.SetStatus(Status.LicenseStatus.Valid);
                 StartTrialLimits(options, type, String.IsNullOrEmpty(product) ? null : product, bReg);
-                status = host.aoD();
+                status = host.GetStatus();
                 granted = status == Status.LicenseStatus.Valid;
             }
 
-            host.VoP(status);
+            host.SetStatus(status);
             IsValid = granted;
             if (granted)
             {
-                host.ifi = true;
+                host.HeldInMemory = true;
                 return new LicenseInstance(this, LicenseName);
             }
 

@@ -283,19 +283,20 @@ namespace Licensing
                 // tick.
                 if ((global::System.DateTime.Now - lastCheck).TotalSeconds > lifetimeSeconds)
                 {
-                    // The status goes to mfZ when ifi is set. Otherwise it is written through zoi
-                    // or poA according to oom(). A location that is neither HDD nor
-                    // ExternalAssembly writes nothing.
-                    if (Runtime2.LicenseHost.rfc().ifi) Runtime2.LicenseHost.rfc().mfZ = Status.LicenseStatus.melreRiaClientCheck;
+                    // The status goes to CurrentStatus when HeldInMemory is set. Otherwise it is
+                    // written through RecordStatusOnHdd or RecordStatusInExternalAssembly according
+                    // to GetStorageLocation(). A location that is neither HDD nor ExternalAssembly
+                    // writes nothing.
+                    if (Runtime2.LicenseHost.Current().HeldInMemory) Runtime2.LicenseHost.Current().CurrentStatus = Status.LicenseStatus.melreRiaClientCheck;
                         else
                         {
-                            if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.rfc().zoi(Status.LicenseStatus.melreRiaClientCheck);
-                            if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.rfc().poA(Status.LicenseStatus.melreRiaClientCheck);
+                            if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.Current().RecordStatusOnHdd(Status.LicenseStatus.melreRiaClientCheck);
+                            if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.Current().RecordStatusInExternalAssembly(Status.LicenseStatus.melreRiaClientCheck);
                         }
                     // The timer is stopped before the message and termination, so no further tick
                     // can start while HandleExpiration is still running.
                     StopTimer();
-                    Runtime2.LicenseHost.Qf2();
+                    Runtime2.LicenseHost.LoseLicense();
                     HandleExpiration(config);
                     return;
                 }
@@ -627,18 +628,18 @@ namespace Licensing
                 // limit is tested.
                 if ((global::System.DateTime.Now - lastCheck).TotalSeconds > lifetimeSeconds)
                 {
-                    if (Runtime2.LicenseHost.rfc().ifi) Runtime2.LicenseHost.rfc().mfZ = Status.LicenseStatus.melreRiaClientCheck;
+                    if (Runtime2.LicenseHost.Current().HeldInMemory) Runtime2.LicenseHost.Current().CurrentStatus = Status.LicenseStatus.melreRiaClientCheck;
                     else
                     {
-                        if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.rfc().zoi(Status.LicenseStatus.melreRiaClientCheck);
-                        if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.rfc().poA(Status.LicenseStatus.melreRiaClientCheck);
+                        if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.Current().RecordStatusOnHdd(Status.LicenseStatus.melreRiaClientCheck);
+                        if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.Current().RecordStatusInExternalAssembly(Status.LicenseStatus.melreRiaClientCheck);
                     }
-                    // Order: stop this session's timer, pass sessionId to Lfq, call Qf2, then show
-                    // the message and possibly terminate. The recorded status is written before
-                    // the process can end.
+                    // Order: stop this session's timer, pass sessionId to RemoveSession, call
+                    // LoseLicense, then show the message and possibly terminate. The recorded
+                    // status is written before the process can end.
                     StopTimer();
-                    Runtime2.LicenseHost.Lfq(sessionId);
-                    Runtime2.LicenseHost.Qf2();
+                    Runtime2.LicenseHost.RemoveSession(sessionId);
+                    Runtime2.LicenseHost.LoseLicense();
                     NotifyExpired(config);
                 }
             }
@@ -721,11 +722,12 @@ namespace Licensing
                     // it, any count above 0 acts.
                     if ((config.OptionPk && counter.threshold <= counter.attemptCount) || (!config.OptionPk && counter.attemptCount > 0))
                     {
-                        // The status is chosen by OptionOg, then saved through zoi or poA
-                        // according to oom(), before any message or termination.
-                        if (config != null && config.OptionOg) Runtime2.LicenseHost.rfc().VoP(Status.LicenseStatus.melreRiaMachCheck); else Runtime2.LicenseHost.rfc().VoP(Status.LicenseStatus.melreRiaFileCheck);
-                        if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.rfc().zoi(Runtime2.LicenseHost.rfc().aoD());
-                        if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.rfc().poA(Runtime2.LicenseHost.rfc().aoD());
+                        // The status is chosen by OptionOg, then saved through RecordStatusOnHdd or
+                        // RecordStatusInExternalAssembly according to GetStorageLocation(), before
+                        // any message or termination.
+                        if (config != null && config.OptionOg) Runtime2.LicenseHost.Current().SetStatus(Status.LicenseStatus.melreRiaMachCheck); else Runtime2.LicenseHost.Current().SetStatus(Status.LicenseStatus.melreRiaFileCheck);
+                        if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.Current().RecordStatusOnHdd(Runtime2.LicenseHost.Current().GetStatus());
+                        if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.Current().RecordStatusInExternalAssembly(Runtime2.LicenseHost.Current().GetStatus());
 
                         if (config.OptionPs)
                         {
@@ -845,9 +847,9 @@ namespace Licensing
                         {
                             try
                             {
-                                if(config != null && config.OptionOg) Runtime2.LicenseHost.rfc().VoP(Status.LicenseStatus.melreRiaMachCheck); else Runtime2.LicenseHost.rfc().VoP(Status.LicenseStatus.melreRiaFileCheck);
-                                if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.rfc().zoi(Runtime2.LicenseHost.rfc().aoD());
-                                if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.rfc().poA(Runtime2.LicenseHost.rfc().aoD());
+                                if(config != null && config.OptionOg) Runtime2.LicenseHost.Current().SetStatus(Status.LicenseStatus.melreRiaMachCheck); else Runtime2.LicenseHost.Current().SetStatus(Status.LicenseStatus.melreRiaFileCheck);
+                                if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.Current().RecordStatusOnHdd(Runtime2.LicenseHost.Current().GetStatus());
+                                if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.Current().RecordStatusInExternalAssembly(Runtime2.LicenseHost.Current().GetStatus());
                                 timer.Dispose();
                                 
                                 if (config.OptionPq)
@@ -952,7 +954,7 @@ namespace Licensing
                         // starts from today.
                         state.ExpiryDate = c;
 
-                        Runtime2.LicenseHost.rfc().KoU(state.IntegerValueThree);
+                        Runtime2.LicenseHost.Current().SetDaysCounted(state.IntegerValueThree);
 
                         // The new total is saved before the limit is tested, so it survives if the
                         // process is ended below.
@@ -978,9 +980,9 @@ namespace Licensing
                         {
                             try
                             {
-                                if(config != null && config.OptionOg) Runtime2.LicenseHost.rfc().VoP(Status.LicenseStatus.melreRiaMachCheck); else Runtime2.LicenseHost.rfc().VoP(Status.LicenseStatus.melreRiaFileCheck);
-                                if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.rfc().zoi(Runtime2.LicenseHost.rfc().aoD());
-                                if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.rfc().poA(Runtime2.LicenseHost.rfc().aoD());
+                                if(config != null && config.OptionOg) Runtime2.LicenseHost.Current().SetStatus(Status.LicenseStatus.melreRiaMachCheck); else Runtime2.LicenseHost.Current().SetStatus(Status.LicenseStatus.melreRiaFileCheck);
+                                if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.Current().RecordStatusOnHdd(Runtime2.LicenseHost.Current().GetStatus());
+                                if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.Current().RecordStatusInExternalAssembly(Runtime2.LicenseHost.Current().GetStatus());
                                 // The timer is disposed before the message so no further day tick
                                 // runs while the message is open.
                                 timer.Dispose();
@@ -1064,8 +1066,8 @@ namespace Licensing
             /// <summary>Evento de ejecución</summary>
             internal void OnInvocationTick(object tickState)
             {
-                // Each tick adds one to IntegerValueTwo, passes it to Csb and saves it before the
-                // limit test, so the count survives a termination.
+                // Each tick adds one to IntegerValueTwo, passes it to SetStartsCounted and saves it
+                // before the limit test, so the count survives a termination.
                 int sev;
                 string message;
 
@@ -1073,7 +1075,7 @@ namespace Licensing
                 {
                     state.IntegerValueTwo += 1;
 
-                    Runtime2.LicenseHost.rfc().Csb(state.IntegerValueTwo);
+                    Runtime2.LicenseHost.Current().SetStartsCounted(state.IntegerValueTwo);
 
                     HardwareLicenseProvider.SaveLicense(ref state, type, true, null);
                     // With TimeoutSeconds 100 the limit is reached on the tick that brings the
@@ -1093,9 +1095,9 @@ namespace Licensing
 
                         if ((config.OptionPk && counter.threshold <= counter.attemptCount) || (!config.OptionPk && counter.attemptCount > 0))
                         {
-                            if(config != null && config.OptionOg) Runtime2.LicenseHost.rfc().VoP(Status.LicenseStatus.melreRiaMachCheck); else Runtime2.LicenseHost.rfc().VoP(Status.LicenseStatus.melreRiaFileCheck);
-                            if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.rfc().zoi(Runtime2.LicenseHost.rfc().aoD());
-                            if (Runtime2.LicenseHost.rfc().oom() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.rfc().poA(Runtime2.LicenseHost.rfc().aoD());
+                            if(config != null && config.OptionOg) Runtime2.LicenseHost.Current().SetStatus(Status.LicenseStatus.melreRiaMachCheck); else Runtime2.LicenseHost.Current().SetStatus(Status.LicenseStatus.melreRiaFileCheck);
+                            if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.HDD) Runtime2.LicenseHost.Current().RecordStatusOnHdd(Runtime2.LicenseHost.Current().GetStatus());
+                            if (Runtime2.LicenseHost.Current().GetStorageLocation() == Storage.StorageLocation.ExternalAssembly) Runtime2.LicenseHost.Current().RecordStatusInExternalAssembly(Runtime2.LicenseHost.Current().GetStatus());
                             timer.Dispose();
                             
                             if (config.OptionPw)

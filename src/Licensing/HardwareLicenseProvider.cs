@@ -173,8 +173,8 @@ namespace Licensing
         }
 
         /// <summary>
-        /// Runs once the background check has finished, under the same lock, so CfR never overlaps
-        /// a running check.
+        /// Runs once the background check has finished, under the same lock, so RaiseCheckCompleted
+        /// never overlaps a running check.
         /// </summary>
         private void OnWorkCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
@@ -183,7 +183,7 @@ namespace Licensing
             {
                 Monitor.Enter(SyncLock, ref lockTaken);
 
-                Runtime2.LicenseHost.CfR();
+                Runtime2.LicenseHost.RaiseCheckCompleted();
             }
             finally
             {
@@ -200,7 +200,7 @@ namespace Licensing
         /// </summary>
         public override System.ComponentModel.License GetLicense(LicenseContext context, Type type, object instance, bool allowExceptions)
         {
-            Runtime2.LicenseHost.v0L = true;
+            Runtime2.LicenseHost.Requested = true;
 
             if (LicenseRequested)
             {
@@ -257,7 +257,7 @@ namespace Licensing
                 // call can run the check again.
                 LicenseRequested = false;
             }
-            Runtime2.LicenseHost.CfR();
+            Runtime2.LicenseHost.RaiseCheckCompleted();
 
             return license;
         }
@@ -287,7 +287,7 @@ namespace Licensing
                         false, String.Empty, String.Empty, null, false, false, false
                     );
 
-                    Runtime2.LicenseHost.CfR();
+                    Runtime2.LicenseHost.RaiseCheckCompleted();
                 }
                 finally
                 {

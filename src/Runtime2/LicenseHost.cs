@@ -12,72 +12,72 @@ namespace Runtime2
         private static readonly LicenseHost current = new LicenseHost();
 
         /// <summary>A licence has been asked for.</summary>
-        internal static bool v0L;
+        internal static bool Requested;
 
         /// <summary>Raised after each licence check.</summary>
-        internal static event Action ClockTick;
+        internal static event Action CheckCompleted;
 
-        /// <summary>The licence is held in memory, so its status is mfZ.</summary>
-        internal bool ifi;
-        internal Status.LicenseStatus mfZ;
+        /// <summary>The licence is held in memory, so its status is CurrentStatus.</summary>
+        internal bool HeldInMemory;
+        internal Status.LicenseStatus CurrentStatus;
         internal int startsCounted;
         internal int daysCounted;
 
-        internal static LicenseHost rfc()
+        internal static LicenseHost Current()
         {
             return current;
         }
 
-        internal static void CfR()
+        internal static void RaiseCheckCompleted()
         {
-            Action handler = ClockTick;
+            Action handler = CheckCompleted;
             if (handler != null)
                 handler();
         }
 
-        internal void VoP(Status.LicenseStatus status)
+        internal void SetStatus(Status.LicenseStatus status)
         {
-            mfZ = status;
+            CurrentStatus = status;
         }
 
-        internal Status.LicenseStatus aoD()
+        internal Status.LicenseStatus GetStatus()
         {
-            return mfZ;
+            return CurrentStatus;
         }
 
-        internal Storage.StorageLocation oom()
+        internal Storage.StorageLocation GetStorageLocation()
         {
             return Storage.StorageLocation.Inbuilt;
         }
 
-        internal void zoi(Status.LicenseStatus status)
+        internal void RecordStatusOnHdd(Status.LicenseStatus status)
         {
-            mfZ = status;
+            CurrentStatus = status;
         }
 
-        internal void poA(Status.LicenseStatus status)
+        internal void RecordStatusInExternalAssembly(Status.LicenseStatus status)
         {
-            mfZ = status;
+            CurrentStatus = status;
         }
 
-        internal void Csb(int starts)
+        internal void SetStartsCounted(int starts)
         {
             startsCounted = starts;
         }
 
-        internal void KoU(int days)
+        internal void SetDaysCounted(int days)
         {
             daysCounted = days;
         }
 
         /// <summary>The licence is lost.</summary>
-        internal static void Qf2()
+        internal static void LoseLicense()
         {
             HardwareLicenseProvider.IsValid = false;
         }
 
         /// <summary>Removes the network session with this id.</summary>
-        internal static void Lfq(string sessionId)
+        internal static void RemoveSession(string sessionId)
         {
             HardwareLicenseProvider.ServiceLicenseSession.RemoveSession(sessionId);
         }

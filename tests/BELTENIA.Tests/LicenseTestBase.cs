@@ -43,8 +43,8 @@ namespace BELTENIA.Tests
 
             HardwareLicenseProvider.ActiveLicense = null;
             HardwareLicenseProvider.IsValid = false;
-            LicenseHost.rfc().ifi = false;
-            LicenseHost.rfc().VoP(LicenseStatus.Valid);
+            LicenseHost.Current().HeldInMemory = false;
+            LicenseHost.Current().SetStatus(LicenseStatus.Valid);
         }
 
         private protected static string RecordFilePath
@@ -63,7 +63,7 @@ namespace BELTENIA.Tests
 
         private protected static LicenseStatus Status
         {
-            get { return LicenseHost.rfc().aoD(); }
+            get { return LicenseHost.Current().GetStatus(); }
         }
 
         private protected static HardwareLicenseProvider.LicenseRecord SavedRecord()

@@ -95,7 +95,7 @@ namespace BELTENIA.Tests
         public void Heartbeats_LoseTheLicenceWhenTheServerStaysSilent()
         {
             HardwareLicenseProvider.LicenseOptions terms = new HardwareLicenseProvider.LicenseOptions();
-            LicenseHost.rfc().ifi = true;
+            LicenseHost.Current().HeldInMemory = true;
 
             HardwareLicenseProvider.IsValid = true;
             HardwareLicenseProvider.ExpiryWatcher watcher = new HardwareLicenseProvider.ExpiryWatcher(1, new byte[0], Guid.NewGuid(), 0, "http://127.0.0.1:" + FreePort() + "/", 1, terms);
@@ -105,7 +105,7 @@ namespace BELTENIA.Tests
             Assert.Equal(LicenseStatus.melreRiaClientCheck, Status);
 
             HardwareLicenseProvider.IsValid = true;
-            LicenseHost.rfc().VoP(LicenseStatus.Valid);
+            LicenseHost.Current().SetStatus(LicenseStatus.Valid);
             string address = "net.tcp://127.0.0.1:" + FreePort() + "/licence";
             ChannelFactory<IDataExchangeService> factory = new ChannelFactory<IDataExchangeService>(new NetTcpBinding(SecurityMode.None), address);
             HardwareLicenseProvider.ServiceLicenseSession session = new HardwareLicenseProvider.ServiceLicenseSession(1, new byte[0], Guid.NewGuid(), 0, address, 1, terms, null, factory);
