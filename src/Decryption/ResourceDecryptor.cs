@@ -19,20 +19,12 @@ namespace Decryption
         /// <summary>
         /// The MD5 digest of the bytes: 16 bytes, so callers may index up to 15.
         /// </summary>
-        internal static byte[] dj(byte[] data)
+        internal static byte[] ComputeMD5(byte[] data)
         {
             using (MD5 md5 = MD5.Create())
             {
                 return md5.ComputeHash(data);
             }
-        }
-
-        /// <summary>
-        /// A new Rijndael (AES) algorithm; callers set the mode, a 32-byte key and a 16-byte IV.
-        /// </summary>
-        internal static SymmetricAlgorithm di()
-        {
-            return new RijndaelManaged();
         }
 
         internal static string GetAssemblyLocation(Assembly assembly)

@@ -218,11 +218,11 @@ namespace Licensing
                 }
 
                 byte[] dec = new byte[0];
-                SymmetricAlgorithm des = ResourceDecryptor.di();
-                des.Mode = CipherMode.CBC;
-                ICryptoTransform desdecrypt = des.CreateDecryptor(key, iv);
+                SymmetricAlgorithm rijndael = new RijndaelManaged();
+                rijndael.Mode = CipherMode.CBC;
+                ICryptoTransform decryptor = rijndael.CreateDecryptor(key, iv);
                 MemoryStream msDecrypt = new MemoryStream();
-                CryptoStream csDecrypt = new CryptoStream(msDecrypt, desdecrypt, CryptoStreamMode.Write);
+                CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Write);
                 csDecrypt.Write(res, 0, res.Length);
                 csDecrypt.FlushFinalBlock();
                 dec = msDecrypt.ToArray();

@@ -19,7 +19,7 @@ namespace Licensing
 		{
 			byte[] key = Encoding.ASCII.GetBytes("YOUR_32_BYTE_ENCRYPTION_KEY_HERE");
 			byte[] rgbIV = Encoding.ASCII.GetBytes("YOUR_16_BYTE_IV!");
-			SymmetricAlgorithm symmetricAlgorithm = ResourceDecryptor.di();
+			SymmetricAlgorithm symmetricAlgorithm = new RijndaelManaged();
 			symmetricAlgorithm.Mode = CipherMode.CBC;
 			ICryptoTransform transform = symmetricAlgorithm.CreateEncryptor(key, rgbIV);
 			MemoryStream memoryStream = new MemoryStream();
@@ -422,7 +422,7 @@ namespace Licensing
 											}
 											text2 += text3.Substring(j * 2, 2);
 										}
-										byte[] array = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text2));
+										byte[] array = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text2));
 										// Bytes 3 and 11 of the transformed address form a short
 										// tag. The table records every qualifying adapter, not
 										// only the one chosen.

@@ -187,7 +187,7 @@ namespace Licensing
 
 		/// <summary>
 		/// Builds a machine-bound key from six hardware sources in a fixed order: board, serial,
-		/// disk, hardware, extra, UUID. Each included source adds two formatted bytes taken from dj
+		/// disk, hardware, extra, UUID. Each included source adds two formatted bytes taken from ComputeMD5
 		/// of its identifier. This variant uses GetDiskSerial2 for the extra group.
 		/// </summary>
 		internal static string BuildLicenseKeyFull(bool includeSerial, bool includeDisk, bool includeHardware, bool includeExtra, bool includeBoard, bool includeUuid, bool useCached)
@@ -211,7 +211,7 @@ namespace Licensing
 				string text = "";
 				if (includeBoard)
 				{
-					byte[] bytes = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetBoardId()));
+					byte[] bytes = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetBoardId()));
 					text = bytes[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
@@ -221,7 +221,7 @@ namespace Licensing
 				}
 				if (includeSerial)
 				{
-					byte[] bytes2 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetSerialNumber()));
+					byte[] bytes2 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetSerialNumber()));
 					text += bytes2[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes2[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
@@ -230,7 +230,7 @@ namespace Licensing
 					// When a source is left out, its group is built from the key text so far. Each
 					// filler group therefore depends on every group before it, so changing the
 					// order of the steps changes all later groups.
-					byte[] bytes3 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+					byte[] bytes3 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 					// The byte indexes used for filler groups (6/7, 15/7, 2/14, 1/9, 6/8) must
 					// stay the same here, in the other two builders and in FormatKeyFromCache.
 					// Otherwise a key taken from the cache would not match a freshly built one.
@@ -239,14 +239,14 @@ namespace Licensing
 				}
 				if (includeDisk)
 				{
-					byte[] bytes4 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetDiskSerial()));
+					byte[] bytes4 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetDiskSerial()));
 					text += bytes4[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes4[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				else
 				{
-					byte[] bytes5 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
-					// Index 15 needs the byte array from dj to hold at least 16 bytes. Nothing in
+					byte[] bytes5 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
+					// Index 15 needs the byte array from ComputeMD5 to hold at least 16 bytes. Nothing in
 					// this method catches an index error, so a shorter array would throw to the
 					// caller.
 					text += bytes5[15].ToString(ResourceDecryptor.DecryptString(708));
@@ -254,37 +254,37 @@ namespace Licensing
 				}
 				if (includeHardware)
 				{
-					byte[] bytes6 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetHardwareId()));
+					byte[] bytes6 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetHardwareId()));
 					text += bytes6[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes6[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				else
 				{
-					byte[] bytes7 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+					byte[] bytes7 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 					text += bytes7[2].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes7[14].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				if (includeExtra)
 				{
-					byte[] bytes8 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetDiskSerial2()));
+					byte[] bytes8 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetDiskSerial2()));
 					text += bytes8[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes8[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				else
 				{
-					byte[] bytes9 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+					byte[] bytes9 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 					text += bytes9[1].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes9[9].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				if (includeUuid)
 				{
-					byte[] bytes10 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetUuid()));
+					byte[] bytes10 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetUuid()));
 					text += bytes10[3].ToString(ResourceDecryptor.DecryptString(708));
 					// The UUID group is the last one and gets no separator, so a full key has six
 					// groups and five separators.
 					return text + bytes10[11].ToString(ResourceDecryptor.DecryptString(708));
 				}
-				byte[] bytes11 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+				byte[] bytes11 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 				text += bytes11[6].ToString(ResourceDecryptor.DecryptString(708));
 				return text + bytes11[8].ToString(ResourceDecryptor.DecryptString(708));
 			}
@@ -337,7 +337,7 @@ namespace Licensing
 				string text = "";
 				if (includeBoard)
 				{
-					byte[] bytes = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetBoardId()));
+					byte[] bytes = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetBoardId()));
 					text = bytes[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
@@ -347,59 +347,59 @@ namespace Licensing
 				}
 				if (includeSerial)
 				{
-					byte[] bytes2 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetSerialNumber()));
+					byte[] bytes2 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetSerialNumber()));
 					text += bytes2[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes2[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				else
 				{
-					byte[] bytes3 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+					byte[] bytes3 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 					text += bytes3[6].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes3[7].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				if (includeDisk)
 				{
-					byte[] bytes4 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetDiskSerial()));
+					byte[] bytes4 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetDiskSerial()));
 					text += bytes4[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes4[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				else
 				{
-					byte[] bytes5 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+					byte[] bytes5 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 					text += bytes5[15].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes5[7].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				if (includeHardware)
 				{
-					byte[] bytes6 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetHardwareId()));
+					byte[] bytes6 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetHardwareId()));
 					text += bytes6[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes6[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				else
 				{
-					byte[] bytes7 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+					byte[] bytes7 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 					text += bytes7[2].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes7[14].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				if (includeExtra)
 				{
-					byte[] bytes8 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetProductId()));
+					byte[] bytes8 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetProductId()));
 					text += bytes8[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes8[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				else
 				{
-					byte[] bytes9 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+					byte[] bytes9 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 					text += bytes9[1].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes9[9].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				if (includeUuid)
 				{
-					byte[] bytes10 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetUuid()));
+					byte[] bytes10 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetUuid()));
 					text += bytes10[3].ToString(ResourceDecryptor.DecryptString(708));
 					return text + bytes10[11].ToString(ResourceDecryptor.DecryptString(708));
 				}
-				byte[] bytes11 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+				byte[] bytes11 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 				text += bytes11[6].ToString(ResourceDecryptor.DecryptString(708));
 				return text + bytes11[8].ToString(ResourceDecryptor.DecryptString(708));
 			}
@@ -430,7 +430,7 @@ namespace Licensing
 			}
 			else
 			{
-				byte[] bytes = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+				byte[] bytes = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 				text += bytes[6].ToString(ResourceDecryptor.DecryptString(708));
 				text = text + bytes[7].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 			}
@@ -440,7 +440,7 @@ namespace Licensing
 			}
 			else
 			{
-				byte[] bytes2 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+				byte[] bytes2 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 				text += bytes2[15].ToString(ResourceDecryptor.DecryptString(708));
 				text = text + bytes2[7].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 			}
@@ -450,7 +450,7 @@ namespace Licensing
 			}
 			else
 			{
-				byte[] bytes3 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+				byte[] bytes3 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 				text += bytes3[2].ToString(ResourceDecryptor.DecryptString(708));
 				text = text + bytes3[14].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 			}
@@ -460,7 +460,7 @@ namespace Licensing
 			}
 			else
 			{
-				byte[] bytes4 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+				byte[] bytes4 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 				text += bytes4[1].ToString(ResourceDecryptor.DecryptString(708));
 				text = text + bytes4[9].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 			}
@@ -470,7 +470,7 @@ namespace Licensing
 				// cached key are ignored.
 				return text + cachedKey.Substring(25, 4);
 			}
-			byte[] bytes5 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+			byte[] bytes5 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 			text += bytes5[6].ToString(ResourceDecryptor.DecryptString(708));
 			return text + bytes5[8].ToString(ResourceDecryptor.DecryptString(708));
 		}
@@ -493,7 +493,7 @@ namespace Licensing
 				string text = "";
 				if (includeBoard)
 				{
-					byte[] bytes = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetBoardId()));
+					byte[] bytes = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetBoardId()));
 					text = bytes[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
@@ -503,59 +503,59 @@ namespace Licensing
 				}
 				if (includeSerial)
 				{
-					byte[] bytes2 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetSerialNumber()));
+					byte[] bytes2 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetSerialNumber()));
 					text += bytes2[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes2[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				else
 				{
-					byte[] bytes3 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+					byte[] bytes3 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 					text += bytes3[6].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes3[7].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				if (includeDisk)
 				{
-					byte[] bytes4 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetMacAddress()));
+					byte[] bytes4 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetMacAddress()));
 					text += bytes4[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes4[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				else
 				{
-					byte[] bytes5 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+					byte[] bytes5 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 					text += bytes5[15].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes5[7].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				if (includeHardware)
 				{
-					byte[] bytes6 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetHardwareId()));
+					byte[] bytes6 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetHardwareId()));
 					text += bytes6[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes6[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				else
 				{
-					byte[] bytes7 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+					byte[] bytes7 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 					text += bytes7[2].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes7[14].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				if (includeExtra)
 				{
-					byte[] bytes8 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetNetworkId()));
+					byte[] bytes8 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetNetworkId()));
 					text += bytes8[3].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes8[11].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				else
 				{
-					byte[] bytes9 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+					byte[] bytes9 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 					text += bytes9[1].ToString(ResourceDecryptor.DecryptString(708));
 					text = text + bytes9[9].ToString(ResourceDecryptor.DecryptString(708)) + ResourceDecryptor.DecryptString(368);
 				}
 				if (includeUuid)
 				{
-					byte[] bytes10 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(GetUuid()));
+					byte[] bytes10 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(GetUuid()));
 					text += bytes10[3].ToString(ResourceDecryptor.DecryptString(708));
 					return text + bytes10[11].ToString(ResourceDecryptor.DecryptString(708));
 				}
-				byte[] bytes11 = ResourceDecryptor.dj(Encoding.Unicode.GetBytes(text));
+				byte[] bytes11 = ResourceDecryptor.ComputeMD5(Encoding.Unicode.GetBytes(text));
 				text += bytes11[6].ToString(ResourceDecryptor.DecryptString(708));
 				return text + bytes11[8].ToString(ResourceDecryptor.DecryptString(708));
 			}

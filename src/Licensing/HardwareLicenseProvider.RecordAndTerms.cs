@@ -46,7 +46,7 @@ namespace Licensing
                 writer.Write(ExpiryDate.ToBinary());
                 writer.Flush();
                 byte[] data = stream.ToArray();
-                SymmetricAlgorithm algorithm = ResourceDecryptor.di();
+                SymmetricAlgorithm algorithm = new RijndaelManaged();
                 algorithm.Mode = CipherMode.CBC;
                 return Convert.ToBase64String(algorithm.CreateEncryptor(key, iv).TransformFinalBlock(data, 0, data.Length));
             }
@@ -57,7 +57,7 @@ namespace Licensing
             internal void Deserialize(string text, byte[] key, byte[] iv)
             {
                 byte[] data = Convert.FromBase64String(text);
-                SymmetricAlgorithm algorithm = ResourceDecryptor.di();
+                SymmetricAlgorithm algorithm = new RijndaelManaged();
                 algorithm.Mode = CipherMode.CBC;
                 data = algorithm.CreateDecryptor(key, iv).TransformFinalBlock(data, 0, data.Length);
                 BinaryReader reader = new BinaryReader(new MemoryStream(data));

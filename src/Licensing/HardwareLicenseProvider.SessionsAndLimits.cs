@@ -330,7 +330,7 @@ namespace Licensing
                     if (response != null && response.Length >= 8)
                     {
                         byte[] decrypted = new byte[0];
-                        global::System.Security.Cryptography.SymmetricAlgorithm _CryptoA = Decryption.ResourceDecryptor.di();
+                        global::System.Security.Cryptography.SymmetricAlgorithm _CryptoA = new global::System.Security.Cryptography.RijndaelManaged();
                         // The reply is decrypted in CBC mode with LicenseKey and
                         // SecondaryKeyBytes. The same key, IV and mode must be used by the server
                         // that encrypts it.
