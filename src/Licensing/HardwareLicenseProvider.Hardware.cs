@@ -169,7 +169,7 @@ namespace Licensing
 
 		internal static bool VerifySignature(RsaSignatureVerifier verifier, byte[] data, byte[] signature)
 		{
-			return verifier.SWO(data, signature);
+			return verifier.VerifySha1Signature(data, signature);
 		}
 
 		internal static byte[] ReadAllBytes(string path)

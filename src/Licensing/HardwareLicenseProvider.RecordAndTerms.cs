@@ -173,7 +173,7 @@ namespace Licensing
             /// <summary>
             /// When the element is the one expected, its Base64 text is read into value.
             /// </summary>
-            private bool DWV(XmlTextReader reader, string name, string expected, ref BigNumber value)
+            private bool ReadKeyElement(XmlTextReader reader, string name, string expected, ref BigNumber value)
             {
                 if (name != expected)
                     return false;
@@ -184,7 +184,7 @@ namespace Licensing
             /// <summary>
             /// Left-pads data with zeros to size bytes.
             /// </summary>
-            internal byte[] nWb(byte[] data, int size)
+            internal byte[] PadToSize(byte[] data, int size)
             {
                 if (data.Length >= size)
                     return data;
@@ -198,7 +198,7 @@ namespace Licensing
             /// public exponent must be 00 01 FF..FF 00, SHA-1's DigestInfo, then the hash. Any
             /// error gives false.
             /// </summary>
-            internal bool SWO(byte[] data, byte[] signature)
+            internal bool VerifySha1Signature(byte[] data, byte[] signature)
             {
                 try
                 {
@@ -211,7 +211,7 @@ namespace Licensing
                     using (SHA1 sha1 = SHA1.Create())
                         Array.Copy(sha1.ComputeHash(data), 0, expected, keySizeBytes - 20, 20);
 
-                    byte[] decoded = RawEncrypt(nWb(signature, keySizeBytes));
+                    byte[] decoded = RawEncrypt(PadToSize(signature, keySizeBytes));
                     for (int i = 0; i < keySizeBytes; i++)
                     {
                         if (decoded[i] != expected[i])
@@ -248,7 +248,7 @@ namespace Licensing
                 this.value = value;
             }
 
-            internal byte[] GWS()
+            internal byte[] ToByteArray()
             {
                 byte[] littleEndian = value.ToByteArray();
                 int length = littleEndian.Length;
@@ -263,7 +263,7 @@ namespace Licensing
             /// <summary>
             /// This number to the power exponent, modulo modulus.
             /// </summary>
-            internal BigNumber hWl(BigNumber exponent, BigNumber modulus)
+            internal BigNumber ModPow(BigNumber exponent, BigNumber modulus)
             {
                 return new BigNumber(BigInteger.ModPow(value, exponent.value, modulus.value));
             }

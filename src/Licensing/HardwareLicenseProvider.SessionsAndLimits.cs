@@ -1237,9 +1237,9 @@ namespace Licensing
                     {
                         case global::System.Xml.XmlNodeType.Element:
                             string name = xmlReader.Name;
-                            // The names are tried in order, and the first DWV that returns true
-                            // handles the element.
-                            if (this.DWV(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1400), ref this.modulus) || this.DWV(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1404), ref this.exponent) || this.DWV(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1408), ref this.primeP) || this.DWV(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1412), ref this.primeQ) || this.DWV(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1416), ref this.exponentP) || this.DWV(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1420), ref this.exponentQ) || this.DWV(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1424), ref this.coefficient) || this.DWV(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(992), ref this.privateExponent)) continue;
+                            // The names are tried in order, and the first ReadKeyElement
+                            // that returns true handles the element.
+                            if (this.ReadKeyElement(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1400), ref this.modulus) || this.ReadKeyElement(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1404), ref this.exponent) || this.ReadKeyElement(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1408), ref this.primeP) || this.ReadKeyElement(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1412), ref this.primeQ) || this.ReadKeyElement(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1416), ref this.exponentP) || this.ReadKeyElement(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1420), ref this.exponentQ) || this.ReadKeyElement(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(1424), ref this.coefficient) || this.ReadKeyElement(xmlReader, name, Decryption.ResourceDecryptor.DecryptString(992), ref this.privateExponent)) continue;
                             // An element with none of the key names has its text skipped.
                             xmlReader.ReadString();
                             continue;
@@ -1260,17 +1260,17 @@ namespace Licensing
             public override global::System.Security.Cryptography.RSAParameters ExportParameters(bool includePrivateParameters)
             {
                 global::System.Security.Cryptography.RSAParameters rsaParameters = new global::System.Security.Cryptography.RSAParameters();
-                rsaParameters.Modulus = this.modulus.GWS();
-                rsaParameters.Exponent = this.exponent.GWS();
+                rsaParameters.Modulus = this.modulus.ToByteArray();
+                rsaParameters.Exponent = this.exponent.ToByteArray();
                 // With false, only modulus and exponent are exported.
                 if (includePrivateParameters)
                 {
-                    rsaParameters.P = this.primeP.GWS();
-                    rsaParameters.Q = this.primeQ.GWS();
-                    rsaParameters.DP = this.exponentP.GWS();
-                    rsaParameters.DQ = this.exponentQ.GWS();
-                    rsaParameters.InverseQ = this.coefficient.GWS();
-                    rsaParameters.D = this.privateExponent.GWS();
+                    rsaParameters.P = this.primeP.ToByteArray();
+                    rsaParameters.Q = this.primeQ.ToByteArray();
+                    rsaParameters.DP = this.exponentP.ToByteArray();
+                    rsaParameters.DQ = this.exponentQ.ToByteArray();
+                    rsaParameters.InverseQ = this.coefficient.ToByteArray();
+                    rsaParameters.D = this.privateExponent.ToByteArray();
                 }
                 return rsaParameters;
             }
@@ -1301,9 +1301,9 @@ namespace Licensing
                 if (object.ReferenceEquals(this.modulus, null)) throw new global::System.ArgumentException(Decryption.ResourceDecryptor.DecryptString(1432));
                 BigNumber value = new BigNumber(data);
                 if (value >= this.modulus) throw new global::System.ArgumentException(Decryption.ResourceDecryptor.DecryptString(1436));
-                value = value.hWl(this.exponent, this.modulus);
-                byte[] result = value.GWS();
-                return this.nWb(result, this.keySizeBytes);
+                value = value.ModPow(this.exponent, this.modulus);
+                byte[] result = value.ToByteArray();
+                return this.PadToSize(result, this.keySizeBytes);
             }
         }
     }

@@ -100,10 +100,10 @@ namespace BELTENIA.Tests
                 HardwareLicenseProvider.RsaSignatureVerifier verifier = new HardwareLicenseProvider.RsaSignatureVerifier(2048);
                 verifier.ImportParameters(signer.ExportParameters(false));
 
-                Assert.True(verifier.SWO(data, signature));
+                Assert.True(verifier.VerifySha1Signature(data, signature));
                 signature[10] ^= 1;
-                Assert.False(verifier.SWO(data, signature));
-                Assert.False(verifier.SWO(Encoding.UTF8.GetBytes("other body"), signer.SignData(data, new SHA1CryptoServiceProvider())));
+                Assert.False(verifier.VerifySha1Signature(data, signature));
+                Assert.False(verifier.VerifySha1Signature(Encoding.UTF8.GetBytes("other body"), signer.SignData(data, new SHA1CryptoServiceProvider())));
             }
         }
 
