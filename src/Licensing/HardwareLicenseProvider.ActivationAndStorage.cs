@@ -716,15 +716,15 @@ namespace Licensing
         }
 
         /// <summary>
-        /// Without product, the key under SettingKey01 is tried first, then SettingKey03. Keys are
-        /// opened read-only. Any failure leaves t unchanged.
+        /// Without product, the key under RegistryBase is tried first, then SecondRegistryBase.
+        /// Keys are opened read-only. Any failure leaves t unchanged.
         /// </summary>
         internal static void LoadFromCurrentUserRegistry(ref LicenseRecord t, string product, string serial)
         {
             try
             {
-                string tname = FieldKeys.SettingKey01;
-                string sname = FieldKeys.SettingKey03;
+                string tname = FieldKeys.RegistryBase;
+                string sname = FieldKeys.SecondRegistryBase;
 
                 string PathReg = serial + ResourceDecryptor.DecryptString(72);
 
@@ -888,7 +888,7 @@ namespace Licensing
         {
             try
             {
-                string s = FieldKeys.SettingKey04;
+                string s = FieldKeys.RecordFilePrefix;
                 if (product != null)
                     s = product;
 
@@ -928,7 +928,7 @@ namespace Licensing
             {
                 try
                 {
-                    string tname = FieldKeys.SettingKey01;
+                    string tname = FieldKeys.RegistryBase;
 
                     string PathReg = CurrentKey2 + ResourceDecryptor.DecryptString(72);
 
@@ -967,7 +967,7 @@ namespace Licensing
 
             try
             {
-                string tname = FieldKeys.SettingKey01;
+                string tname = FieldKeys.RegistryBase;
 
                 string PathReg = s_ductname + ResourceDecryptor.DecryptString(72);
 
@@ -1044,9 +1044,9 @@ namespace Licensing
 
             try
             {
-                // FileMode.Create truncates any older file. The prefix is always SettingKey04,
+                // FileMode.Create truncates any older file. The prefix is always RecordFilePrefix,
                 // whatever product name a loader may have used.
-                FileStream str = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + FieldKeys.SettingKey04 + s_ductname, FileMode.Create, FileAccess.ReadWrite);
+                FileStream str = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + FieldKeys.RecordFilePrefix + s_ductname, FileMode.Create, FileAccess.ReadWrite);
                 byte[] b = Encoding.Unicode.GetBytes(t.Serialize(LicenseKey, SecondaryKeyBytes));
                 str.Write(b, 0, b.Length);
                 str.Close();

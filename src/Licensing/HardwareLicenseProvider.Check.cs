@@ -31,19 +31,19 @@ namespace Licensing
         internal static class FieldKeys
         {
             /// <summary>Registry base, under HKEY_CURRENT_USER, of the saved records.</summary>
-            internal const string SettingKey01 = "Software\\BELTENIA\\Licensing\\";
+            internal const string RegistryBase = "Software\\BELTENIA\\Licensing\\";
             /// <summary>Second registry base, only read.</summary>
-            internal const string SettingKey03 = "Software\\BELTENIA\\";
+            internal const string SecondRegistryBase = "Software\\BELTENIA\\";
             /// <summary>Prefix of the record file in the common application data folder.</summary>
-            internal static readonly string SettingKey04 = Path.DirectorySeparatorChar + "BELTENIA.";
-            internal const string SettingKey15 = "{DaysUsed}";
-            internal const string SettingKey16 = "{DaysLeft}";
-            internal const string SettingKey17 = "{StartsLeft}";
-            internal const string SettingKey18 = "{DaysAllowed}";
-            internal const string SettingKey19 = "{ExpiryDate}";
-            internal const string SettingKey20 = "{Now}";
-            internal const string SettingKey25 = "{StartsUsed}";
-            internal const string SettingKey26 = "{StartsAllowed}";
+            internal static readonly string RecordFilePrefix = Path.DirectorySeparatorChar + "BELTENIA.";
+            internal const string DaysUsed = "{DaysUsed}";
+            internal const string DaysLeft = "{DaysLeft}";
+            internal const string StartsLeft = "{StartsLeft}";
+            internal const string DaysAllowed = "{DaysAllowed}";
+            internal const string ExpiryDate = "{ExpiryDate}";
+            internal const string CurrentTime = "{Now}";
+            internal const string StartsUsed = "{StartsUsed}";
+            internal const string StartsAllowed = "{StartsAllowed}";
         }
 
         /// <summary>

@@ -160,7 +160,7 @@ namespace Licensing
         internal partial class ActivationClient
         {
             private ActivateCompletedHandler activateHandler;
-            private SendOrPostCallback ffCallback;
+            private SendOrPostCallback activateCompletedCallback;
 
             internal ActivationClient(string url)
             {

@@ -77,12 +77,12 @@ namespace Licensing
             public void ActivateAsync(byte[] license, object userState)
             {
                 // The completion callback is created once and reused by every ActivateAsync call.
-                if ((this.ffCallback == null))
+                if ((this.activateCompletedCallback == null))
                 {
-                    this.ffCallback = new global::System.Threading.SendOrPostCallback(this.OnActivateOperationCompleted);
+                    this.activateCompletedCallback = new global::System.Threading.SendOrPostCallback(this.OnActivateOperationCompleted);
                 }
                 this.InvokeAsync(Decryption.ResourceDecryptor.DecryptString(1396), new object[] {
-                            license}, this.ffCallback, userState);
+                            license}, this.activateCompletedCallback, userState);
             }
             
             private void OnActivateOperationCompleted(object arg)
@@ -855,11 +855,11 @@ namespace Licensing
                                 if (config.OptionPq)
                                 {
                                     message = config.supportEmail;
-                                    // SettingKey19 is replaced with the expiry date and
-                                    // SettingKey20 with the current time, both in the current
-                                    // culture's format.
-                                    message = message.Replace(HardwareLicenseProvider.FieldKeys.SettingKey19, config.ExpiryDate.ToString());
-                                    message = message.Replace(HardwareLicenseProvider.FieldKeys.SettingKey20, global::System.DateTime.Now.ToString());
+                                    // FieldKeys.ExpiryDate is replaced with the expiry date and
+                                    // FieldKeys.CurrentTime with the current time, both in
+                                    // the current culture's format.
+                                    message = message.Replace(HardwareLicenseProvider.FieldKeys.ExpiryDate, config.ExpiryDate.ToString());
+                                    message = message.Replace(HardwareLicenseProvider.FieldKeys.CurrentTime, global::System.DateTime.Now.ToString());
 
                                     if (config.OptionPn)
                                     {
@@ -994,9 +994,9 @@ namespace Licensing
                                     rev = config.GraceDays - state.IntegerValueThree;
                                     if (rev < 0) rev = 0;
                                     message = config.vendorName;
-                                    message = message.Replace(HardwareLicenseProvider.FieldKeys.SettingKey15, state.IntegerValueThree.ToString());
-                                    message = message.Replace(HardwareLicenseProvider.FieldKeys.SettingKey18, config.GraceDays.ToString());
-                                    message = message.Replace(HardwareLicenseProvider.FieldKeys.SettingKey16, rev.ToString());
+                                    message = message.Replace(HardwareLicenseProvider.FieldKeys.DaysUsed, state.IntegerValueThree.ToString());
+                                    message = message.Replace(HardwareLicenseProvider.FieldKeys.DaysAllowed, config.GraceDays.ToString());
+                                    message = message.Replace(HardwareLicenseProvider.FieldKeys.DaysLeft, rev.ToString());
 
                                     if (config.OptionPn)
                                     {
@@ -1107,9 +1107,9 @@ namespace Licensing
                                 sev = config.TimeoutSeconds - state.IntegerValueTwo;
                                 if (sev < 0) sev = 0;
                                 message = config.renewalUrl;
-                                message = message.Replace(HardwareLicenseProvider.FieldKeys.SettingKey25, state.IntegerValueTwo.ToString());
-                                message = message.Replace(HardwareLicenseProvider.FieldKeys.SettingKey26, config.TimeoutSeconds.ToString());
-                                message = message.Replace(HardwareLicenseProvider.FieldKeys.SettingKey17, sev.ToString());
+                                message = message.Replace(HardwareLicenseProvider.FieldKeys.StartsUsed, state.IntegerValueTwo.ToString());
+                                message = message.Replace(HardwareLicenseProvider.FieldKeys.StartsAllowed, config.TimeoutSeconds.ToString());
+                                message = message.Replace(HardwareLicenseProvider.FieldKeys.StartsLeft, sev.ToString());
 
                                 if (config.OptionPn)
                                 {

@@ -27,7 +27,7 @@ namespace BELTENIA.Tests
         protected LicenseTestBase()
         {
             HardwareLicenseProvider.FormatLicenseKey(true);
-            Registry.CurrentUser.DeleteSubKeyTree(HardwareLicenseProvider.FieldKeys.SettingKey03.TrimEnd('\\'), false);
+            Registry.CurrentUser.DeleteSubKeyTree(HardwareLicenseProvider.FieldKeys.SecondRegistryBase.TrimEnd('\\'), false);
             File.Delete(RecordFilePath);
 
             foreach (string name in new[] { "LicenseRequested", "Initialized" })
@@ -49,7 +49,7 @@ namespace BELTENIA.Tests
 
         private protected static string RecordFilePath
         {
-            get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + HardwareLicenseProvider.FieldKeys.SettingKey04 + HardwareLicenseProvider.LicenseName; }
+            get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + HardwareLicenseProvider.FieldKeys.RecordFilePrefix + HardwareLicenseProvider.LicenseName; }
         }
 
         /// <summary>
