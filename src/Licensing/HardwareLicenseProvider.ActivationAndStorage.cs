@@ -31,14 +31,14 @@ namespace Licensing
 
         /// <summary>
         /// Hands out the bits of RngStateE one at a time, from the top bit down, and returns true
-        /// when the current bit is 0. checkFlags is the mask of the next bit. When it reaches 1,
+        /// when the current bit is 0. nextBitMask is the mask of the next bit. When it reaches 1,
         /// the last bit has been used, so a fresh word is drawn and the mask resets to 0x80000000.
-        /// One generator step therefore yields 32 answers. checkFlags must always hold exactly one
+        /// One generator step therefore yields 32 answers. nextBitMask must always hold exactly one
         /// set bit.
         /// </summary>
         internal bool NextRandomBit()
         {
-            if (checkFlags == 1)
+            if (nextBitMask == 1)
             {
                 uint t = (RngStateA ^ (RngStateA << 11));
                 RngStateA = RngStateB;
@@ -46,11 +46,11 @@ namespace Licensing
                 RngStateC = RngStateD;
 
                 RngStateE = RngStateD = RngStateD ^ (RngStateD >> 19) ^ (t ^ (t >> 8));
-                checkFlags = 0x80000000;
-                return (RngStateE & checkFlags) == 0;
+                nextBitMask = 0x80000000;
+                return (RngStateE & nextBitMask) == 0;
             }
             else
-                return (RngStateE & (checkFlags >>= 1)) == 0;
+                return (RngStateE & (nextBitMask >>= 1)) == 0;
         }
 
         /// <summary>
@@ -80,8 +80,8 @@ namespace Licensing
         /// <summary>
         /// OptionPy controls whether the message is shown. OptionPn controls whether the host is
         /// disabled and then ended with exit code 1. When both are set, the restart timer is armed
-        /// (only when IsValid, starting after ErrorCode ms and repeating every 30 s) and the main
-        /// window is disabled before the message appears. Used for server errors.
+        /// (only when IsValid, starting after RestartDelay ms and repeating every 30 s) and the
+        /// main window is disabled before the message appears. Used for server errors.
         /// </summary>
         private static void ShowLicenseNoticeAndExit(LicenseOptions p)
         {
@@ -92,7 +92,7 @@ namespace Licensing
                 if (p.OptionPn)
                 {
                     if (IsValid)
-                        ReminderTimer.restartTimer = new Timer(new TimerCallback(new ReminderTimer().OnRestartTick), null, ErrorCode, 30000);
+                        ReminderTimer.restartTimer = new Timer(new TimerCallback(new ReminderTimer().OnRestartTick), null, RestartDelay, 30000);
 
                     // Failures while disabling the window are ignored, so termination still runs.
                     try
@@ -133,7 +133,7 @@ namespace Licensing
                 if (p.OptionPn)
                 {
                     if (IsValid)
-                        ReminderTimer.restartTimer = new Timer(new TimerCallback(new ReminderTimer().OnRestartTick), null, ErrorCode, 30000);
+                        ReminderTimer.restartTimer = new Timer(new TimerCallback(new ReminderTimer().OnRestartTick), null, RestartDelay, 30000);
 
                     try
                     {
@@ -332,11 +332,11 @@ namespace Licensing
 
             try
             {
-                // IsDataPending makes sure the exit handler is subscribed only once per process,
+                // ExitHandlerAdded makes sure the exit handler is subscribed only once per process,
                 // however many activations run.
-                if (!IsDataPending)
+                if (!ExitHandlerAdded)
                 {
-                    IsDataPending = true;
+                    ExitHandlerAdded = true;
                     AppDomain.CurrentDomain.ProcessExit += new EventHandler(OnProcessExit);
                 }
 
@@ -494,9 +494,9 @@ namespace Licensing
         /// </summary>
         internal static void LoadLicense(bool fg)
         {
-            if (!FirstFlag || fg)
+            if (!LicenseLoaded || fg)
             {
-                FirstFlag = true;
+                LicenseLoaded = true;
 
                 string sr = "";
                 bool tkFound = false;
@@ -541,16 +541,17 @@ namespace Licensing
                     SecondText = BuildLicenseKeyCachedB(true, true, true, true, true, true, false);
                     ThirdText = BuildLicenseKeyCachedC(true, true, true, true, true, true, false);
 
-                    // Fallback order for the machine id: ActivationKey, then CachedProductId, then
-                    // LicenseStatus. If all are empty, CachedMachineId keeps its earlier value.
-                    if (ActivationKey != null && ActivationKey.Length > 0)
-                        CachedMachineId = ActivationKey;
+                    // Fallback order for the machine id: CachedHardwareId, then CachedProductId,
+                    // then CachedSerialNumber. If all are empty, CachedMachineId keeps its earlier
+                    // value.
+                    if (CachedHardwareId != null && CachedHardwareId.Length > 0)
+                        CachedMachineId = CachedHardwareId;
                     else
                         if (CachedProductId != null && CachedProductId.Length > 0)
                         CachedMachineId = CachedProductId;
                     else
-                        if (LicenseStatus != null && LicenseStatus.Length > 0)
-                        CachedMachineId = LicenseStatus;
+                        if (CachedSerialNumber != null && CachedSerialNumber.Length > 0)
+                        CachedMachineId = CachedSerialNumber;
 
 
                     if (tk == null)
@@ -558,7 +559,7 @@ namespace Licensing
 
                     tk.SecondText = FirstText + ResourceDecryptor.DecryptString(72) + SecondText + ResourceDecryptor.DecryptString(72) + ThirdText;
                     tk.ThirdText = Convert.ToBase64String(Encoding.Unicode.GetBytes(CachedMachineId));
-                    // bReg is false, so the CurrentKey2 registry copy is not written from here.
+                    // bReg is false, so the MachineKey registry copy is not written from here.
                     SaveLicense(ref tk, typeof(HardwareLicenseProvider), false, sr);
                 }
 
@@ -566,17 +567,17 @@ namespace Licensing
                 try
                 {
                     // Monitor.Enter with a ref flag makes the matching Exit run only if the lock
-                    // was really taken. SecondFlag under StateLock makes the 500 ms checker start
-                    // at most once.
+                    // was really taken. ExpiryCheckerStarted under StateLock makes the 500 ms
+                    // checker start at most once.
                     System.Threading.Monitor.Enter(StateLock, ref u);
 
                     if (!fg)
                     {
                         if (tkFound)
                         {
-                            if (!SecondFlag)
+                            if (!ExpiryCheckerStarted)
                             {
-                                SecondFlag = true;
+                                ExpiryCheckerStarted = true;
 
                                 //start token checking
                                 ExpiryChecker.checkTimer = new Timer(ExpiryChecker.OnTimerTick, null, 500, 500);
@@ -595,14 +596,14 @@ namespace Licensing
         }
 
         /// <summary>
-        /// Removes itself from CheckCompleted on the first tick. IsLocked keeps this to a single
-        /// attempt.
+        /// Removes itself from CheckCompleted on the first tick. FirstCheckDone keeps this to a
+        /// single attempt.
         /// </summary>
         static void UnsubscribeRefreshEvent()
         {
-            if (!IsLocked)
+            if (!FirstCheckDone)
             {
-                IsLocked = true;
+                FirstCheckDone = true;
                 
                 try
                 {
@@ -710,7 +711,7 @@ namespace Licensing
         internal static void LoadFromRegistryAll(ref LicenseRecord t, string product, bool bReg)
         {
             if (bReg)
-                LoadFromCurrentUserRegistry(ref t, product, CurrentKey2);
+                LoadFromCurrentUserRegistry(ref t, product, MachineKey);
 
             LoadFromCurrentUserRegistry(ref t, product, LicenseName);
         }
@@ -881,7 +882,7 @@ namespace Licensing
         {
             LoadFromCommonAppData(ref t, product, LicenseName);
             if (bReg)
-                LoadFromCommonAppData(ref t, product, CurrentKey2);
+                LoadFromCommonAppData(ref t, product, MachineKey);
         }
 
         internal static void LoadFromCommonAppData(ref LicenseRecord t, string product, string serial)
@@ -930,7 +931,7 @@ namespace Licensing
                 {
                     string tname = FieldKeys.RegistryBase;
 
-                    string PathReg = CurrentKey2 + ResourceDecryptor.DecryptString(72);
+                    string PathReg = MachineKey + ResourceDecryptor.DecryptString(72);
 
                     RegistryKey reg;
                     reg = Registry.CurrentUser;

@@ -20,7 +20,7 @@ namespace Licensing
         /// <summary>
         /// The mask of the next bit that NextRandomBit hands out; 1 means a fresh word is drawn.
         /// </summary>
-        private uint checkFlags = 1;
+        private uint nextBitMask = 1;
 
         private static string CachedNetworkId = "";
         private static bool NetworkIdLoaded = false;
@@ -52,9 +52,9 @@ namespace Licensing
         /// </summary>
         private static string GetSmbiosIdentifier()
         {
-            if (!IsFallbackValid)
+            if (!SmbiosIdentifierLoaded)
             {
-                IsFallbackValid = true;
+                SmbiosIdentifierLoaded = true;
                 try
                 {
                     // 'RSMB' asks for the raw SMBIOS data: an 8-byte header, then the structures.
@@ -73,15 +73,15 @@ namespace Licensing
                     {
                         byte[] uuid = new byte[16];
                         Array.Copy(data, i + 8, uuid, 0, 16);
-                        FallbackText = new Guid(uuid).ToString().ToUpper();
+                        CachedSmbiosIdentifier = new Guid(uuid).ToString().ToUpper();
                     }
                 }
                 catch
                 {
-                    FallbackText = "";
+                    CachedSmbiosIdentifier = "";
                 }
             }
-            return FallbackText;
+            return CachedSmbiosIdentifier;
         }
 
         /// <summary>
@@ -129,21 +129,21 @@ namespace Licensing
         /// </summary>
         private static string GetDiskSerial2()
         {
-            if (!IsPathValid)
+            if (!DiskSerial2Loaded)
             {
-                IsPathValid = true;
+                DiskSerial2Loaded = true;
                 try
                 {
                     uint serial, maxLength, flags;
                     if (GetVolumeInformation(Path.GetPathRoot(Environment.SystemDirectory), null, 0, out serial, out maxLength, out flags, null, 0))
-                        PathText = serial.ToString("X8");
+                        CachedDiskSerial2 = serial.ToString("X8");
                 }
                 catch
                 {
-                    PathText = "";
+                    CachedDiskSerial2 = "";
                 }
             }
-            return PathText;
+            return CachedDiskSerial2;
         }
 
         /// <summary>

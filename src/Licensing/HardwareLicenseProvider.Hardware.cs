@@ -76,62 +76,62 @@ namespace Licensing
 
 		internal static string BuildMachineKey()
 		{
-			CurrentKey2 = "";
+			MachineKey = "";
 			// A cached id of 29 or more characters is used as it is. Otherwise the sources are
 			// tried in turn: hardware id, then product id, then serial number, then empty.
 			if (CachedMachineId != null && CachedMachineId.Length >= 29)
 			{
-				CurrentKey2 = CachedMachineId;
+				MachineKey = CachedMachineId;
 			}
 			else
 			{
 				try
 				{
-					CurrentKey2 = GetHardwareId();
+					MachineKey = GetHardwareId();
 				}
 				catch
 				{
 					try
 					{
-						CurrentKey2 = GetProductId();
+						MachineKey = GetProductId();
 					}
 					catch
 					{
 						try
 						{
-							CurrentKey2 = GetSerialNumber();
+							MachineKey = GetSerialNumber();
 						}
 						catch
 						{
-							CurrentKey2 = "";
+							MachineKey = "";
 						}
 					}
 				}
 			}
-			CurrentKey2 += ResourceDecryptor.DecryptString(736);
+			MachineKey += ResourceDecryptor.DecryptString(736);
 			if (KeyString.Length > 0)
 			{
-				CurrentKey2 = KeyString + CurrentKey2;
+				MachineKey = KeyString + MachineKey;
 			}
 			// The key and IV are fixed, so the same machine data always gives the same key, and a
 			// key can be rebuilt and compared later.
-			CurrentKey2 = EncryptToBase64(CurrentKey2);
-			byte[] bytes = Encoding.Unicode.GetBytes(CurrentKey2);
-			CurrentKey2 = "";
+			MachineKey = EncryptToBase64(MachineKey);
+			byte[] bytes = Encoding.Unicode.GetBytes(MachineKey);
+			MachineKey = "";
 			// Same truncation as in FormatLicenseKey: 16 UTF-16 bytes means 8 Base64 characters,
 			// and the odd-indexed bytes are always zero.
 			for (int i = 0; i < 16; i++)
 			{
-				CurrentKey2 += bytes[i].ToString(ResourceDecryptor.DecryptString(708));
+				MachineKey += bytes[i].ToString(ResourceDecryptor.DecryptString(708));
 			}
-			CurrentKey2 = ResourceDecryptor.DecryptString(728) + CurrentKey2 + ResourceDecryptor.DecryptString(732);
+			MachineKey = ResourceDecryptor.DecryptString(728) + MachineKey + ResourceDecryptor.DecryptString(732);
 			// The insert positions count the separators inserted before them; reordering these
 			// lines changes the layout of the key.
-			CurrentKey2 = CurrentKey2.Insert(9, ResourceDecryptor.DecryptString(368));
-			CurrentKey2 = CurrentKey2.Insert(14, ResourceDecryptor.DecryptString(368));
-			CurrentKey2 = CurrentKey2.Insert(19, ResourceDecryptor.DecryptString(368));
-			CurrentKey2 = CurrentKey2.Insert(24, ResourceDecryptor.DecryptString(368));
-			return CurrentKey2;
+			MachineKey = MachineKey.Insert(9, ResourceDecryptor.DecryptString(368));
+			MachineKey = MachineKey.Insert(14, ResourceDecryptor.DecryptString(368));
+			MachineKey = MachineKey.Insert(19, ResourceDecryptor.DecryptString(368));
+			MachineKey = MachineKey.Insert(24, ResourceDecryptor.DecryptString(368));
+			return MachineKey;
 		}
 
 		internal static uint SafeWriteFile(string filePath, string streamName, string content)
@@ -242,7 +242,7 @@ namespace Licensing
 		{
 			// The flag is set after the attempt even when the query fails. A failure is cached as
 			// empty and never retried.
-			if (!IsActivated)
+			if (!SerialNumberLoaded)
 			{
 				try
 				{
@@ -274,43 +274,43 @@ namespace Licensing
 						{
 						}
 					}
-					LicenseStatus = text;
+					CachedSerialNumber = text;
 				}
 				catch
 				{
 				}
-				IsActivated = true;
+				SerialNumberLoaded = true;
 			}
-			if (LicenseStatus == string.Empty)
+			if (CachedSerialNumber == string.Empty)
 			{
-				LicenseStatus = "";
+				CachedSerialNumber = "";
 			}
-			return LicenseStatus;
+			return CachedSerialNumber;
 		}
 
 		private static string GetHardwareId()
 		{
-			if (!IsKeyRevoked)
+			if (!HardwareIdLoaded)
 			{
 				// The flag is set before the query, so a failing WMI call is not repeated on later
 				// calls.
-				IsKeyRevoked = true;
+				HardwareIdLoaded = true;
 				try
 				{
 					ManagementObjectCollection managementObjectCollection = GetWmiInstances(ResourceDecryptor.DecryptString(748));
 					// Three properties from one class are joined. A property that is missing adds
 					// an empty string, so the result can be shorter but never null.
-					ActivationKey = GetFirstPropertyValue(managementObjectCollection, ResourceDecryptor.DecryptString(752)) + GetFirstPropertyValue(managementObjectCollection, ResourceDecryptor.DecryptString(756)) + GetFirstPropertyValue(managementObjectCollection, ResourceDecryptor.DecryptString(760));
+					CachedHardwareId = GetFirstPropertyValue(managementObjectCollection, ResourceDecryptor.DecryptString(752)) + GetFirstPropertyValue(managementObjectCollection, ResourceDecryptor.DecryptString(756)) + GetFirstPropertyValue(managementObjectCollection, ResourceDecryptor.DecryptString(760));
 				}
 				catch
 				{
 				}
-				if (ActivationKey == string.Empty)
+				if (CachedHardwareId == string.Empty)
 				{
-					ActivationKey = "";
+					CachedHardwareId = "";
 				}
 			}
-			return ActivationKey;
+			return CachedHardwareId;
 		}
 
 		private static string GetDiskSerial()
@@ -375,7 +375,7 @@ namespace Licensing
 		{
 			// Computed once. Any failure falls back to the disk serial, and the flag stops a
 			// second lookup.
-			if (!IsServerValid)
+			if (!MacAddressLoaded)
 			{
 				try
 				{
@@ -473,7 +473,7 @@ namespace Licensing
 				{
 					CachedMacAddress = GetDiskSerial();
 				}
-				IsServerValid = true;
+				MacAddressLoaded = true;
 				if (CachedMacAddress == string.Empty)
 				{
 					CachedMacAddress = "";
@@ -574,11 +574,11 @@ namespace Licensing
 
 		private static string GetUuid()
 		{
-			if (!IsTokenValid)
+			if (!UuidLoaded)
 			{
 				try
 				{
-					IsTokenValid = true;
+					UuidLoaded = true;
 					CachedUuid = GetWmiProperty(ResourceDecryptor.DecryptString(808), ResourceDecryptor.DecryptString(760));
 				}
 				catch
@@ -591,11 +591,11 @@ namespace Licensing
 
 		private static string GetProductId()
 		{
-			if (IsRegistryValid)
+			if (ProductIdLoaded)
 			{
 				return CachedProductId;
 			}
-			IsRegistryValid = true;
+			ProductIdLoaded = true;
 			CachedProductId = "";
 			try
 			{

@@ -116,14 +116,14 @@ namespace Licensing
 		}
 
 		/// <summary>
-		/// The path is resolved once and kept in CurrentKey. A failure returns an empty string and
-		/// leaves CurrentKey null, so the next call tries again.
+		/// The path is resolved once and kept in EntryLocation. A failure returns an empty string
+		/// and leaves EntryLocation null, so the next call tries again.
 		/// </summary>
 		private static string GetEntryLocation()
 		{
 			try
 			{
-				if (CurrentKey == null)
+				if (EntryLocation == null)
 				{
 					Assembly entryAssembly = Assembly.GetEntryAssembly();
 					// The entry assembly is null when managed code is hosted by a native process.
@@ -137,7 +137,7 @@ namespace Licensing
 							// The buffer of 260 characters matches the classic Windows path limit,
 							// so longer paths come back cut short.
 							GetModuleFileName(IntPtr.Zero, stringBuilder, stringBuilder.Capacity);
-							CurrentKey = Path.GetFullPath(stringBuilder.ToString());
+							EntryLocation = Path.GetFullPath(stringBuilder.ToString());
 						}
 						catch
 						{
@@ -145,11 +145,11 @@ namespace Licensing
 							Uri uri = new Uri(escapedCodeBase);
 							if (uri.Scheme == ResourceDecryptor.DecryptString(704))
 							{
-								CurrentKey = UriToLocalPath(escapedCodeBase);
+								EntryLocation = UriToLocalPath(escapedCodeBase);
 							}
 							else
 							{
-								CurrentKey = uri.ToString();
+								EntryLocation = uri.ToString();
 							}
 						}
 					}
@@ -159,15 +159,15 @@ namespace Licensing
 						Uri uri2 = new Uri(escapedCodeBase2);
 						if (uri2.Scheme == ResourceDecryptor.DecryptString(704))
 						{
-							CurrentKey = UriToLocalPath(escapedCodeBase2);
+							EntryLocation = UriToLocalPath(escapedCodeBase2);
 						}
 						else
 						{
-							CurrentKey = uri2.ToString();
+							EntryLocation = uri2.ToString();
 						}
 					}
 				}
-				return CurrentKey;
+				return EntryLocation;
 			}
 			catch
 			{

@@ -129,7 +129,7 @@ namespace Licensing
         }
         
         /// <summary>
-        /// Runs the lock check at most once per process. After IsLocked first reports true,
+        /// Runs the lock check at most once per process. After FirstCheckDone first reports true,
         /// `expired` stays true and the timer is disposed, so LoadLicense(true) is never repeated
         /// by a later or overlapping tick.
         /// </summary>
@@ -155,7 +155,7 @@ namespace Licensing
 
                     if (!expired)
                     {
-                        if (HardwareLicenseProvider.IsLocked)
+                        if (HardwareLicenseProvider.FirstCheckDone)
                         {
                             expired = true;
                             HardwareLicenseProvider.LoadLicense(true);
@@ -205,7 +205,7 @@ namespace Licensing
             /// <summary>ID único de la máquina, durante el uso de la aplicación</summary>
             private global::System.Guid machineId;
             /// <summary>Periodo para comprobación del servicio</summary>
-            private int productCode;
+            private int pingPeriod;
             /// <summary>Propiedad para almacenar datos de mensajes de error</summary>
             private HardwareLicenseProvider.LicenseOptions config;
             
@@ -222,9 +222,9 @@ namespace Licensing
                         {
                             // The restart timer is armed before the message is shown, so its
                             // countdown to termination runs from before ShowMessage. It first
-                            // fires after ErrorCode ms and repeats every 30000 ms until
+                            // fires after RestartDelay ms and repeats every 30000 ms until
                             // OnRestartTick disposes it.
-                            if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.ErrorCode, 30000);
+                            if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.RestartDelay, 30000);
                             // Failures to get the main window handle or call EnableWindow are
                             // swallowed, so the message and termination still follow.
                             try { HardwareLicenseProvider.EnableWindow(global::System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, false); }
@@ -251,7 +251,7 @@ namespace Licensing
                 machineId = _guid;
                 lifetimeSeconds = _seg;
                 serverUrl = _IP;
-                productCode = _serPeriod;
+                pingPeriod = _serPeriod;
                 config = _prop;
                 // The first lifetime window is counted from construction, not from a first
                 // successful reply.
@@ -379,7 +379,7 @@ namespace Licensing
             /// <summary>ID único de la máquina, durante el uso de la aplicación</summary>
             private global::System.Guid machineId;
             /// <summary>Periodo para comprobación del servicio</summary>
-            private int productCode;
+            private int pingPeriod;
             /// <summary>Interfaz para comunicación WCF</summary>	
             private IDataExchangeService channel;
             /// <summary>Propiedad para almacenar datos de mensajes de error</summary>
@@ -457,7 +457,7 @@ namespace Licensing
                 machineId = _guid;
                 lifetimeSeconds = _seg;
                 endpoint = _IP;
-                productCode = _serPeriod;
+                pingPeriod = _serPeriod;
                 config = _prop;
                 channel = _service;
                 lastCheck = global::System.DateTime.Now;
@@ -733,7 +733,7 @@ namespace Licensing
                         {
                             if (config.OptionPn)
                             {
-                                if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.ErrorCode, 30000);
+                                if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.RestartDelay, 30000);
 
                                 try { HardwareLicenseProvider.EnableWindow(global::System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, false); }
                                 catch { }
@@ -863,7 +863,7 @@ namespace Licensing
 
                                     if (config.OptionPn)
                                     {
-                                        if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.ErrorCode, 30000);
+                                        if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.RestartDelay, 30000);
 
                                         try { HardwareLicenseProvider.EnableWindow(global::System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, false); }
                                         catch { }
@@ -1000,7 +1000,7 @@ namespace Licensing
 
                                     if (config.OptionPn)
                                     {
-                                        if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.ErrorCode, 30000);
+                                        if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.RestartDelay, 30000);
 
                                         try { HardwareLicenseProvider.EnableWindow(global::System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, false); }
                                         catch { }
@@ -1113,7 +1113,7 @@ namespace Licensing
 
                                 if (config.OptionPn)
                                 {
-                                    if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.ErrorCode, 30000);
+                                    if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.RestartDelay, 30000);
 
                                     try { HardwareLicenseProvider.EnableWindow(global::System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, false); }
                                     catch { }

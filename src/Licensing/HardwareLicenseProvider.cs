@@ -87,44 +87,44 @@ namespace Licensing
         private static System.Timers.Timer RefreshTimer;
         private static DateTime LastRefreshTime;
         private static byte[] PendingData = new byte[0];
-        private static bool IsDataPending = false;
+        private static bool ExitHandlerAdded = false;
         private static string FirstText = String.Empty;
         private static string SecondText = String.Empty;
         private static string ThirdText = String.Empty;
         private static string CachedMachineId = String.Empty;
-        private static bool FirstFlag = false;
-        private static bool SecondFlag = false;
+        private static bool LicenseLoaded = false;
+        private static bool ExpiryCheckerStarted = false;
         private static object StateLock = new object();
 
-        private static bool IsLocked = false;
+        private static bool FirstCheckDone = false;
         internal static bool IsValid = false;
-        internal static int ErrorCode = -1;
+        internal static int RestartDelay = -1;
         internal static LicenseOptions ActiveLicense = null;
 
-        private static string CurrentKey = null;
+        private static string EntryLocation = null;
         internal static string LicenseName = "";
-        internal static string CurrentKey2 = "";
+        internal static string MachineKey = "";
 
-        private static string LicenseStatus = "";
-        private static bool IsActivated = false;
-        private static string ActivationKey = "";
-        private static bool IsKeyRevoked = false;
+        private static string CachedSerialNumber = "";
+        private static bool SerialNumberLoaded = false;
+        private static string CachedHardwareId = "";
+        private static bool HardwareIdLoaded = false;
         private static string CachedDiskSerial = "";
         private static bool DiskSerialLoaded = false;
         private static string CachedMacAddress = "";
-        private static bool IsServerValid = false;
+        private static bool MacAddressLoaded = false;
         private static Hashtable MacAddressTable = new Hashtable();
         private static string CachedBoardId = "";
         private static bool BoardIdLoaded = false;
         private static string CachedUuid = "";
-        private static bool IsTokenValid = false;
+        private static bool UuidLoaded = false;
         private static string CachedProductId = "";
-        private static bool IsRegistryValid = false;
+        private static bool ProductIdLoaded = false;
         private static Hashtable BlockedKeys = new Hashtable();
-        private static string PathText = "";
-        private static bool IsPathValid = false;
-        private static string FallbackText = "";
-        private static bool IsFallbackValid = false;
+        private static string CachedDiskSerial2 = "";
+        private static bool DiskSerial2Loaded = false;
+        private static string CachedSmbiosIdentifier = "";
+        private static bool SmbiosIdentifierLoaded = false;
 
         private static int GetLicenseCheckValue()
         {
