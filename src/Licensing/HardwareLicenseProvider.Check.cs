@@ -26,7 +26,7 @@ namespace Licensing
         private static bool NetworkIdLoaded = false;
 
         /// <summary>
-        /// The project's own names for the saved records and the placeholders of the messages.
+        /// Names of the saved records and the placeholders of the messages.
         /// </summary>
         internal static class FieldKeys
         {

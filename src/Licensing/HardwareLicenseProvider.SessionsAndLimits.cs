@@ -224,7 +224,7 @@ namespace Licensing
                             // countdown to termination runs from before ShowMessage. It first
                             // fires after RestartDelay ms and repeats every 30000 ms until
                             // OnRestartTick disposes it.
-                            if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.RestartDelay, 30000);
+                            if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, null, HardwareLicenseProvider.RestartDelay, 30000);
                             // Failures to get the main window handle or call EnableWindow are
                             // swallowed, so the message and termination still follow.
                             try { HardwareLicenseProvider.EnableWindow(global::System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, false); }
@@ -733,7 +733,7 @@ namespace Licensing
                         {
                             if (config.OptionPn)
                             {
-                                if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.RestartDelay, 30000);
+                                if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, null, HardwareLicenseProvider.RestartDelay, 30000);
 
                                 try { HardwareLicenseProvider.EnableWindow(global::System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, false); }
                                 catch { }
@@ -863,7 +863,7 @@ namespace Licensing
 
                                     if (config.OptionPn)
                                     {
-                                        if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.RestartDelay, 30000);
+                                        if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, null, HardwareLicenseProvider.RestartDelay, 30000);
 
                                         try { HardwareLicenseProvider.EnableWindow(global::System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, false); }
                                         catch { }
@@ -1000,7 +1000,7 @@ namespace Licensing
 
                                     if (config.OptionPn)
                                     {
-                                        if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.RestartDelay, 30000);
+                                        if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, null, HardwareLicenseProvider.RestartDelay, 30000);
 
                                         try { HardwareLicenseProvider.EnableWindow(global::System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, false); }
                                         catch { }
@@ -1113,7 +1113,7 @@ namespace Licensing
 
                                 if (config.OptionPn)
                                 {
-                                    if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, (object)null, HardwareLicenseProvider.RestartDelay, 30000);
+                                    if (HardwareLicenseProvider.IsValid) HardwareLicenseProvider.ReminderTimer.restartTimer = new global::System.Threading.Timer(new HardwareLicenseProvider.ReminderTimer().OnRestartTick, null, HardwareLicenseProvider.RestartDelay, 30000);
 
                                     try { HardwareLicenseProvider.EnableWindow(global::System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, false); }
                                     catch { }

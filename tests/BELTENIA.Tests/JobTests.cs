@@ -9,7 +9,7 @@ using Xunit;
 namespace BELTENIA.Tests
 {
     /// <summary>
-    /// One test a job, each through the code as the program joins it.
+    /// One test for each use of the licensing, through the code as the program joins it.
     /// </summary>
     public class JobTests : LicenseTestBase
     {

@@ -13,7 +13,7 @@ using Xunit;
 namespace BELTENIA.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on.
+    /// The rules that the licence check rests on.
     /// </summary>
     public class RuleTests : LicenseTestBase
     {
