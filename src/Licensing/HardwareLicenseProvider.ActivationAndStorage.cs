@@ -239,22 +239,22 @@ namespace Licensing
                     // tu, [29..32] ping seconds. A body shorter than 33 bytes throws and ends in
                     // ServerError.
                     byte[] chs = br.ReadBytes(br.ReadInt32());
-                    byte[] zipeddata = br.ReadBytes((int)(mss.Length - 4 - chs.Length));
+                    byte[] body = br.ReadBytes((int)(mss.Length - 4 - chs.Length));
                     br.Close();
 
-                    if (zipeddata.Length > 0 && zipeddata[0] == 0)
+                    if (body.Length > 0 && body[0] == 0)
                     {
                         // The nonce echo ties the reply to this request. A reply that does not
                         // echo it is treated as a server error, not a refusal.
-                        if (BytesMatchAt(rnd, zipeddata, 0, 1, 8))
+                        if (BytesMatchAt(rnd, body, 0, 1, 8))
                         {
                             //data issued by server
                             //user id
                             byte[] u = new byte[16];
-                            Array.Copy(zipeddata, 1 + 8, u, 0, 16);
+                            Array.Copy(body, 1 + 8, u, 0, 16);
                             Guid user = new Guid(u);
-                            int tu = BitConverter.ToInt32(zipeddata, 1 + 8 + 16);
-                            int pingtime = BitConverter.ToInt32(zipeddata, 1 + 8 + 16 + 4);
+                            int tu = BitConverter.ToInt32(body, 1 + 8 + 16);
+                            int pingtime = BitConverter.ToInt32(body, 1 + 8 + 16 + 4);
 
                             // The old watcher is stopped before it is replaced, so only one
                             // heartbeat timer runs.

@@ -196,11 +196,11 @@ namespace Licensing
 			object obj = null;
 			try
 			{
-				// All three builders share SyncLock2, so only one key is built at a time and the
+				// All three builders share KeyBuildLock, so only one key is built at a time and the
 				// shared cache strings are never read halfway through another build. Passing
 				// lockTaken by ref lets the finally block release the lock only if it was actually
 				// taken.
-				Monitor.Enter(obj = SyncLock2, ref lockTaken);
+				Monitor.Enter(obj = KeyBuildLock, ref lockTaken);
 				// A cached key must be at least 29 characters because FormatKeyFromCache reads six
 				// 4-character groups at offsets 0, 5, 10, 15, 20 and 25, and the last group ends
 				// at index 29.
@@ -329,7 +329,7 @@ namespace Licensing
 			object obj = null;
 			try
 			{
-				Monitor.Enter(obj = SyncLock2, ref lockTaken);
+				Monitor.Enter(obj = KeyBuildLock, ref lockTaken);
 				if (useCached && SecondText != null && SecondText.Length >= 29)
 				{
 					return FormatKeyFromCache(SecondText, includeSerial, includeDisk, includeHardware, includeExtra, includeBoard, includeUuid);
@@ -485,7 +485,7 @@ namespace Licensing
 			object obj = null;
 			try
 			{
-				Monitor.Enter(obj = SyncLock2, ref lockTaken);
+				Monitor.Enter(obj = KeyBuildLock, ref lockTaken);
 				if (useCached && ThirdText != null && ThirdText.Length >= 29)
 				{
 					FormatKeyFromCache(ThirdText, includeSerial, includeDisk, includeHardware, includeExtra, includeBoard, includeUuid);

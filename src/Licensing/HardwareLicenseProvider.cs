@@ -68,7 +68,7 @@ namespace Licensing
         private const uint StateThree = 3U;
         private const uint StateFour = 4U;
         internal static object SyncLock = new object();
-        internal static object SyncLock2 = new object();
+        internal static object KeyBuildLock = new object();
         private static SortedList CachedLicenses = new SortedList();
         private static SortedList LicenseCache = new SortedList();
         private static bool LicenseRequested = false;
